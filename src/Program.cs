@@ -89,7 +89,7 @@ static class Program {
     var command = Text(r, "command", 64);
     if (command == "diagnoseIdentity") {
       try {
-        return new { ok = true, packageFamilyName = Windows.ApplicationModel.Package.Current.Id.Name };
+        return new { ok = true, packageFamilyName = Windows.ApplicationModel.Package.Current.Id.FamilyName };
       } catch (Exception error) {
         return new { ok = false, hresult = error.HResult };
       }
