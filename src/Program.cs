@@ -263,11 +263,11 @@ static class Program {
         throw new Exception("modelDownloadRequired");
       }
       using var model = await LanguageModel.CreateAsync();
-      var diagnostics = new List<object>();
+      var translations = new List<object>();
       foreach (var prompt in r.GetProperty("prompts").EnumerateArray()) {
         // A batch may hold at most 50 prompts; the 51st fails the whole batch rather than being
         // dropped.
-        if (diagnostics.Count >= 50) throw new Exception("invalidTranslationBatch");
+        if (translations.Count >= 50) throw new Exception("invalidTranslationBatch");
         var response = await model.GenerateResponseAsync(Text(prompt, "prompt"));
         // A response that is incomplete or blank fails the whole batch, so partial batches are
         // never returned.
@@ -275,10 +275,10 @@ static class Program {
             string.IsNullOrWhiteSpace(response.Text)) {
           throw new Exception("windowsTranslationFailed");
         }
-        diagnostics.Add(new { id = Text(prompt, "id", 256), text = response.Text, providerID = provider });
+        translations.Add(new { id = Text(prompt, "id", 256), text = response.Text, providerID = provider });
       }
       return new {
-        prompts = diagnostics,
+        prompts = translations,
         providerID = provider,
         streams = true,
         sourceLanguage = Text(r, "sourceLanguage", 32),
