@@ -82,11 +82,11 @@ static class Program {
   }
 
   static async Task<object> Execute(
-    JsonElement r,
+    JsonElement request,
     byte[] audio,
     Action<string>? partial = null
   ) {
-    var command = Text(r, "command", 64);
+    var command = Text(request, "command", 64);
     if (command == "diagnoseIdentity") {
       try {
         return new { ok = true, packageFamilyName = Windows.ApplicationModel.Package.Current.Id.FamilyName };
@@ -112,7 +112,7 @@ static class Program {
       }
       return new { speech, translation, legacySpeechLocales = legacy, schemaVersion = 1 };
     }
-    RequireAuthorization(r);
+    RequireAuthorization(request);
     if (command == "diagnoseSpeech") {
       using var libraries = SpeechModelLibraries.Open();
       var created = await SpeechRecognitionModel.TryCreateAsync();
@@ -124,7 +124,7 @@ static class Program {
         hresult = created.ExtendedError?.HResult
       };
     }
-    var provider = Text(r, "provider", 64);
+    var provider = Text(request, "provider", 64);
     if (command == "prepare") {
       if (provider == "windows-ai-speech") {
         await SpeechRecognitionModel.EnsureReadyAsync();
@@ -135,7 +135,7 @@ static class Program {
       }
       // Authorization is checked again after the possibly long model download, before any model is
       // created.
-      RequireAuthorization(r);
+      RequireAuthorization(request);
       var state = provider == "windows-ai-speech"
         ? Ready(SpeechRecognitionModel.GetReadyState)
         : Ready(LanguageModel.GetReadyState);
@@ -156,7 +156,7 @@ static class Program {
     }
     if (command == "transcribeFile") {
       if (audio.Length == 0) throw new Exception("emptyAudio");
-      var locale = Text(r, "locale", 32);
+      var locale = Text(request, "locale", 32);
       string transcript;
       if (provider == "windows-speech") {
         using var engine = new SpeechRecognitionEngine(CultureInfo.GetCultureInfo(locale));
@@ -241,7 +241,7 @@ static class Program {
         if (model == null) throw new Exception("windowsSpeechUnavailable", created.ExtendedError);
         // This provider reads audio from the given path rather than the framed payload, though an
         // empty payload is still rejected above.
-        var inputPath = Text(r, "inputPath", 32 * 1024);
+        var inputPath = Text(request, "inputPath", 32 * 1024);
         using var batch = new BatchRecognition(model);
         transcript = await batch.RecognizeFromFile(inputPath);
       } else {
@@ -264,7 +264,7 @@ static class Program {
       }
       using var model = await LanguageModel.CreateAsync();
       var translations = new List<object>();
-      foreach (var prompt in r.GetProperty("prompts").EnumerateArray()) {
+      foreach (var prompt in request.GetProperty("prompts").EnumerateArray()) {
         // A batch may hold at most 50 prompts; the 51st fails the whole batch rather than being
         // dropped.
         if (translations.Count >= 50) throw new Exception("invalidTranslationBatch");
@@ -281,8 +281,8 @@ static class Program {
         prompts = translations,
         providerID = provider,
         streams = true,
-        sourceLanguage = Text(r, "sourceLanguage", 32),
-        targetLanguage = Text(r, "targetLanguage", 32)
+        sourceLanguage = Text(request, "sourceLanguage", 32),
+        targetLanguage = Text(request, "targetLanguage", 32)
       };
     }
     throw new Exception("unsupportedCommand");
@@ -323,18 +323,18 @@ static class Program {
     var header = new byte[length];
     await input.ReadExactlyAsync(header);
     using var json = JsonDocument.Parse(header);
-    var r = json.RootElement;
-    if (r.GetProperty("version").GetInt32() != 1) return;
-    var audioLength = r.GetProperty("payloadBytes").GetInt32();
+    var request = json.RootElement;
+    if (request.GetProperty("version").GetInt32() != 1) return;
+    var audioLength = request.GetProperty("payloadBytes").GetInt32();
     if (audioLength < 0 || audioLength > 32 * 1024 * 1024) return;
     var audio = new byte[audioLength];
     // The audio bytes follow the header directly, so they must be read in full before anything
     // else is done with the request; a short stream throws from ReadExactlyAsync.
     await input.ReadExactlyAsync(audio);
-    id = Text(r, "id", 128);
+    id = Text(request, "id", 128);
     // When a parent pid is given, the worker exits as soon as that process ends, even in the
     // middle of a command.
-    if (r.TryGetProperty("parentPid", out var parent)) {
+    if (request.TryGetProperty("parentPid", out var parent)) {
       var parentProcess = Process.GetProcessById(parent.GetInt32());
       _ = Task.Run(() => {
         parentProcess.WaitForExit();
@@ -342,10 +342,10 @@ static class Program {
       });
     }
     var watch = Stopwatch.StartNew();
-    Action<string>? partial = r.TryGetProperty("stream", out var stream) &&
+    Action<string>? partial = request.TryGetProperty("stream", out var stream) &&
       stream.ValueKind == JsonValueKind.True ? publishPartial : null;
     try {
-      var result = await Execute(r, audio, partial);
+      var result = await Execute(request, audio, partial);
       var element = JsonSerializer.SerializeToElement(result);
       // The result is round-tripped through JSON into a dictionary so that timing and memory
       // fields can be added beside whatever anonymous shape Execute returned.
